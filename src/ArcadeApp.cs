@@ -80,7 +80,7 @@ public class ArcadeApp : MonoBehaviour
         var rnd = new System.Random(3);
         stars = new Vector3[110];
         for (int i = 0; i < stars.Length; i++)
-            stars[i] = new Vector3(rnd.Next(Gfx.W), rnd.Next(Gfx.H), 0.3f + (float)rnd.NextDouble() * 1.7f);
+            stars[i] = new Vector3(rnd.Next((int)Gfx.W), rnd.Next((int)Gfx.H), 0.3f + (float)rnd.NextDouble() * 1.7f);
 
         if (background)
         {
@@ -443,7 +443,7 @@ public class ArcadeApp : MonoBehaviour
             Gfx.Frame(18, y, 204, 28, 1, pred);
             Gfx.Rect(22, y + 3, 22, 22, Color.black);
             Gfx.Sprite(g.Icon, 33, y + 14, g.IconTint, false,
-                vSel ? 1.3f + 0.1f * Mathf.Sin(menuT * 6f) : 1.2f, TextAnchor.UpperLeft, 1f);
+                vSel ? 1.3f + 0.1f * Mathf.Sin(menuT * 6f) : 1.2f, 0, 1f);
             Gfx.Text(g.Title, 50, y + 5, vSel ? g.Accent : Gfx.Hex("#c0b8d8"), 1, TextAnchor.UpperLeft);
             Gfx.Text(g.Blurb, 50, y + 16, Gfx.Hex("#807898"), 0.8f, TextAnchor.UpperLeft);
             Gfx.Text("HI " + g.Hi, 216, y + 5, Gfx.Hex("#a0a0b0"), 0.8f, TextAnchor.UpperRight);

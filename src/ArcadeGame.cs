@@ -67,7 +67,7 @@ public abstract class ArcadeGame
     protected void DrawTopHud()
     {
         Gfx.Text("SCORE", 6, 3, Accent);
-        Gfx.Text(Score.ToString(), 6, 12);
+        Gfx.Text(Score.ToString(), 6, 12, Color.white);
         Gfx.Text("HI-SCORE", 120, 3, Accent, 1f, 1);
         Gfx.Text(Hi.ToString(), 120, 12, Color.white, 1f, 1);
         Gfx.Text(LevelLabel, 234, 3, Accent, 1f, 2);

@@ -147,6 +147,9 @@ public static class Gfx
         }
     }
 
+    public static void Text(string s, float x, float y, Color c, float size, TextAnchor align)
+        => Text(s, x, y, c, size, (int)align);
+
     readonly static Dictionary<char, byte[]> font = new Dictionary<char, byte[]> {
         {'A',new byte[]{0x0E,0x11,0x11,0x1F,0x11,0x11,0x11}},
         {'B',new byte[]{0x1E,0x11,0x11,0x1E,0x11,0x11,0x1E}},

@@ -23,6 +23,7 @@ public class LancerGame : ArcadeGame
     private const float ScrollSpeed = 32f;
     private const float AreaLen = 1800f;
     private const float SightDist = 72f;
+    private const float HW = Gfx.W, H = Gfx.H;
 
     private float scroll;
     private float px, py;

@@ -556,7 +556,7 @@ public class SwarmGame : ArcadeGame
             Gfx.Text(popPts.ToString(), popPos.x, popPos.y, Gfx.Hex("#7dfcff"));
 
         DrawTopHud();
-        DrawLives(Ship, Color.white, 12, 312);
+        DrawLives(Ship, Color.white, 12, 312, 14);
         // stage flags
         for (int i = 0; i < Mathf.Min(Level, 10); i++)
         {

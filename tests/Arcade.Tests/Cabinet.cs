@@ -1,0 +1,35 @@
+using System.Diagnostics;
+using Xunit;
+
+/// <summary>Starts the built program, as the README's start command does, with its own home folder.</summary>
+static class Cabinet
+{
+    public static string NewHome()
+    {
+        string home = Path.Combine(Path.GetTempPath(), "arcade-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(home);
+        return home;
+    }
+
+    public static string Prefs(string home) => Path.Combine(home, ".config", "arcade", "prefs.txt");
+
+    /// <summary>Runs the program to its end on the key feed, one frame a line; returns its standard error.</summary>
+    public static string Run(string home, IEnumerable<string> feed, params string[] args)
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardError = true, WorkingDirectory = home };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Arcade.dll"));
+        foreach (string a in args) psi.ArgumentList.Add(a);
+        psi.Environment["HOME"] = home;
+        psi.Environment.Remove("XDG_CONFIG_HOME");
+        using var p = Process.Start(psi);
+        var err = p.StandardError.ReadToEndAsync();
+        try
+        {
+            foreach (string line in feed) p.StandardInput.WriteLine(line);
+            p.StandardInput.Close();
+        }
+        catch (IOException) { }   // the program ended before the feed did
+        Assert.True(p.WaitForExit(180000), "the program did not end");
+        return err.Result;
+    }
+}
