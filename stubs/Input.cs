@@ -50,7 +50,8 @@ namespace UnityEngine
         static Dictionary<string, int> values;
 
         static string FilePath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "arcade", "prefs.txt");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+            "arcade", "prefs.txt");
 
         static Dictionary<string, int> Values
         {

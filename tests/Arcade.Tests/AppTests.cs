@@ -1,5 +1,4 @@
 using System.Text.Json;
-using StbImageSharp;
 using Xunit;
 
 /// <summary>The cabinet's jobs, run through the built program.</summary>
@@ -23,7 +22,7 @@ public class AppTests
     {
         string home = Cabinet.NewHome();
         Cabinet.Run(home, new string[0], "--screenshot", "menu.png");
-        var png = ImageResult.FromMemory(File.ReadAllBytes(Path.Combine(home, "menu.png")), ColorComponents.RedGreenBlue);
+        var png = Cabinet.Png(Path.Combine(home, "menu.png"));
         Assert.Equal((960, 720), (png.Width, png.Height));
         // The canvas is 240x320 scaled by 2.25 from x 210: the first game's box against the empty
         // black left of it.
@@ -31,5 +30,52 @@ public class AppTests
         Assert.Equal(new byte[3], Pixel(10, 150));
         Assert.NotEqual(new byte[3], Pixel(100, 90));
         Assert.False(File.Exists(Cabinet.Prefs(home)));
+    }
+
+    [Fact]
+    public void OptionsAreSavedAndLoadedAgain()
+    {
+        string home = Cabinet.NewHome();
+        // To OPTIONS by way of QUIT; LIVES to 5, DIFFICULTY to HARD, SOUND OFF; back, and quit.
+        Cabinet.Run(home, Cabinet.Press("Escape", "UpArrow", "Return", "RightArrow", "DownArrow", "RightArrow",
+            "DownArrow", "RightArrow", "Escape", "Escape", "Return"));
+        Assert.Equal(new[] { "lives=5", "diff=2", "sound=0", "scan=1" }, File.ReadAllLines(Cabinet.Prefs(home)));
+        // The next start steps LIVES and DIFFICULTY on from what was loaded, and plays no sound.
+        string err = Cabinet.Run(home, Cabinet.Press("Escape", "UpArrow", "Return", "RightArrow", "DownArrow",
+            "RightArrow", "Escape", "Escape", "Return"));
+        Assert.Equal(new[] { "lives=3", "diff=0", "sound=0", "scan=1" }, File.ReadAllLines(Cabinet.Prefs(home)));
+        Assert.DoesNotContain("speaker:", err);
+    }
+
+    [Fact]
+    public void BeatenHighScoreIsSavedAndShownOnTheMenu()
+    {
+        string home = Cabinet.NewHome(), fresh = Cabinet.NewHome();
+        Directory.CreateDirectory(Path.GetDirectoryName(Cabinet.Prefs(home)));
+        File.WriteAllText(Cabinet.Prefs(home), "hi_maze=5\n");
+        // CIRCUIT CHASE left alone eats the dot it starts on, loses its three lives and returns to
+        // the menu; then QUIT.
+        Cabinet.Run(home, Cabinet.Press("Return").Concat(Cabinet.Idle(3400)).Concat(Cabinet.Press("Escape", "Return")));
+        Assert.Contains("hi_maze=10", File.ReadAllLines(Cabinet.Prefs(home)));
+
+        Cabinet.Run(home, new string[0], "--screenshot", "menu.png");
+        Cabinet.Run(fresh, new string[0], "--screenshot", "menu.png");
+        var shown = Cabinet.Png(Path.Combine(home, "menu.png"));
+        var plain = Cabinet.Png(Path.Combine(fresh, "menu.png"));
+        // The menus differ, and only in the HI box of the first game (canvas x 160..216, y 85..92, give or take a pixel).
+        var diff = Enumerable.Range(0, 960 * 720).Where(i => !shown.Data.AsSpan(i * 3, 3).SequenceEqual(plain.Data.AsSpan(i * 3, 3))).ToList();
+        Assert.NotEmpty(diff);
+        Assert.All(diff, i => Assert.InRange((i % 960 - 210) / 2.25f, 159, 217));
+        Assert.All(diff, i => Assert.InRange(i / 960 / 2.25f, 84, 93));
+    }
+
+    [Fact]
+    public void PauseResumesRestartsAndQuitsToTheMenu()
+    {
+        // Start CIRCUIT CHASE; pause and RESUME; pause and RESTART; pause and QUIT TO MENU; QUIT.
+        string err = Cabinet.Run(Cabinet.NewHome(), Cabinet.Press("Return", "P", "Return", "P", "DownArrow", "Return",
+            "P", "DownArrow", "DownArrow", "Return", "Escape", "Return"));
+        var clips = err.Split('\n').Where(l => l.StartsWith("speaker: ")).Select(l => l.Split(' ')[1]);
+        Assert.Equal(new[] { "select", "start", "pause", "pause", "move", "start", "pause", "move", "move", "move", "select" }, clips);
     }
 }

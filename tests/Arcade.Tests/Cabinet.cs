@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using StbImageSharp;
 using Xunit;
 
 /// <summary>Starts the built program, as the README's start command does, with its own home folder.</summary>
@@ -10,6 +11,13 @@ static class Cabinet
         Directory.CreateDirectory(home);
         return home;
     }
+
+    /// <summary>Each key pressed for one frame, then released for three.</summary>
+    public static IEnumerable<string> Press(params string[] keys) => keys.SelectMany(k => new[] { k, "", "", "" });
+
+    public static IEnumerable<string> Idle(int frames) => Enumerable.Repeat("", frames);
+
+    public static ImageResult Png(string path) => ImageResult.FromMemory(File.ReadAllBytes(path), ColorComponents.RedGreenBlue);
 
     public static string Prefs(string home) => Path.Combine(home, ".config", "arcade", "prefs.txt");
 
