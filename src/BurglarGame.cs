@@ -362,7 +362,7 @@ public class BurglarGame : ArcadeGame
         {
             int sh = NearestShaft(pl.x);
             pl.shaft = sh; pl.x = ShaftX[sh];
-            // Entering a shaft restarts the bounce count, so the first landing aims at floor 4
+            // Entering a shaft restarts the bounce count, so the first landing aims at floor 3
             // again.
             pl.vy = ShaftHalf; pl.bounces = 0;
         }
@@ -407,7 +407,7 @@ public class BurglarGame : ArcadeGame
             {
                 wear[a.shaft]++;
                 // Wear counts the burglar's landings on this shaft since he last stepped off it.
-                // The fifth landing breaks it before any launch, so four bounces, up to floor 1,
+                // The fifth landing breaks it before any launch, so four bounces, up to floor 0,
                 // are survivable. Hounds never add wear.
                 if (wear[a.shaft] >= 5)
                 {
@@ -419,14 +419,15 @@ public class BurglarGame : ArcadeGame
                     return;
                 }
             }
-            // Each landing aims one floor higher. Bounces 0 to 4 give apex 4, 3, 2, 1, 0, where
-            // floor 4 is the lowest (largest y). Later bounces stay at floor 0.
-            a.apex = Mathf.Max(0, 4 - a.bounces);
+            // Each landing aims one floor higher. Bounces 0 to 3 give apex 3, 2, 1, 0, where
+            // floor 4 is the lowest (largest y) and is passed on the way up from the first
+            // landing. Later bounces stay at floor 0.
+            a.apex = Mathf.Max(0, 3 - a.bounces);
             a.bounces++;
             // Launch speed that peaks just above the apex floor: v = sqrt(2g·h).
             float rise = TrampY - FloorY[a.apex] + 4f;
-            // 1200 is twice Gravity. On the first landing apex is 4, so rise = 294 − 246 + 4 = 52
-            // and the launch is about −250 units/s. Apex 0 gives rise 220 and about −514.
+            // 1200 is twice Gravity. On the first landing apex is 3, so rise = 294 − 204 + 4 = 94
+            // and the launch is about −336 units/s. Apex 0 gives rise 220 and about −514.
             a.vy = -Mathf.Sqrt(1200f * rise);
             if (isPlayer) Sfx.Play("bounce", 0.6f);
         }
