@@ -25,4 +25,17 @@ public class GameTests
         Drive.Step(g, Pad.Right);
         Assert.Equal(new Vector2(164, 78), g.PlayerPos);
     }
+
+    [Fact]
+    public void BumperDashesOnA()
+    {
+        var g = Drive.NewGame<BumperGame>();
+        Assert.True(Drive.Until(g, () => g.Controllable, 200));
+        var from = g.PlayerPos;
+        Drive.Step(g, Pad.A);
+        Drive.Step(g);
+        Assert.Equal(1, g.Actions);
+        // Before any steering the dash goes along Vector2.down, (0, -1): up the screen.
+        Assert.True(g.PlayerPos.y < from.y - 3, g.PlayerPos.ToString());
+    }
 }
