@@ -42,7 +42,7 @@ public class LancerGame : ArcadeGame
     private float popT;
     private Vector2 popPos;
 
-    private class Air { public int kind; public float x, y, vx, vy, t, baseY; public int hp; public bool fired; public bool dead; }
+    private class Air { public int kind; public float x, y, vx, vy, t, baseY, age; public int hp; public bool fired; public bool dead; }
     private class Gnd { public int kind; public float x, wy, t, vx, fireT; public bool dead; }
     private class Bullet { public float x, y, vx, vy; }
     private class Boom { public float x, y, t; public bool big, ground; }
@@ -369,7 +369,7 @@ public class LancerGame : ArcadeGame
         for (int i = air.Count - 1; i >= 0; i--)
         {
             var o = air[i];
-            o.t += DT;
+            o.t += DT; o.age += DT;
             switch (o.kind)
             {
                 case 0:
@@ -405,9 +405,10 @@ public class LancerGame : ArcadeGame
             }
             o.x += o.vx * DT;
             o.y += o.vy * DT;
-            // The 0.5 s grace lets waves start outside the removal bounds. For example, the fourth
-            // weaver starts at x -64, past -50.
-            if (o.dead || (o.t > 0.5f && (o.y > H + 20f || o.y < -60f || o.x < -50f || o.x > HW + 50f)))
+            // The grace of 0.5 s in play (age, not t, which starts at a weaver's sine phase) lets
+            // waves start outside the removal bounds. For example, the fourth weaver starts at x
+            // -64, past -50.
+            if (o.dead || (o.age > 0.5f && (o.y > H + 20f || o.y < -60f || o.x < -50f || o.x > HW + 50f)))
                 air.RemoveAt(i);
         }
     }
@@ -556,18 +557,20 @@ public class LancerGame : ArcadeGame
         if (bastion != null && bastion.state < 3)
         {
             var bb = bastion;
+            // The bastion does not scroll, so it is tested against the sight's row at release.
+            float sy = bombFrom.y - SightDist;
             for (int i = 0; i < 4; i++)
             {
                 if (!bb.tur[i])
                     continue;
                 float tx = bb.x + TurOff[i].x, ty = bb.y + TurOff[i].y;
-                if (Mathf.Abs(tx - dx) < 9f && Mathf.Abs(ty - dsy) < 9f)
+                if (Mathf.Abs(tx - dx) < 9f && Mathf.Abs(ty - sy) < 9f)
                 {
                     bb.tur[i] = false; AddScore(300); Hits++;
                     booms.Add(new Boom { x = tx, y = ty });
                 }
             }
-            if (bb.core && Mathf.Abs(bb.x - dx) < 8f && Mathf.Abs(bb.y - dsy) < 8f)
+            if (bb.core && Mathf.Abs(bb.x - dx) < 8f && Mathf.Abs(bb.y - sy) < 8f)
             {
                 // State 3 stops drawing and firing, and UpdateBastion clears the bastion after 1.4
                 // s.

@@ -20,6 +20,11 @@ static class Drive
         return g;
     }
 
+    /// <summary>A field of the game's own state, which it keeps private.</summary>
+    public static object Field(object o, string name)
+        => o.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public |
+            System.Reflection.BindingFlags.NonPublic).GetValue(o);
+
     public static void Step(ArcadeGame g, params int[] held)
     {
         Array.Clear(Pad.Script);

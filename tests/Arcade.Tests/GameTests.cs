@@ -38,4 +38,40 @@ public class GameTests
         // Before any steering the dash goes along Vector2.down, (0, -1): up the screen.
         Assert.True(g.PlayerPos.y < from.y - 3, g.PlayerPos.ToString());
     }
+
+    [Fact]
+    public void LancerBombsTheBastionCoreFromTheTopOfItsRange()
+    {
+        var g = Drive.NewGame<LancerGame>();
+        g.Lives = 99;
+        // Hold up, under the bastion's path, and bomb every 40 steps: the core is worth 4000 and more
+        // in a single step, when nothing else is.
+        int best = 0;
+        for (int i = 0; i < 4000 && best < 4000; i++)
+        {
+            int before = g.Score;
+            if (i % 40 == 0) Drive.Step(g, Pad.Up, Pad.B);
+            else Drive.Step(g, Pad.Up);
+            best = Math.Max(best, g.Score - before);
+        }
+        Assert.True(best >= 4000, "best single step " + best);
+    }
+
+    [Fact]
+    public void LancerWeaverLinesFlyFourAbreast()
+    {
+        var g = Drive.NewGame<LancerGame>();
+        g.Lives = 99;
+        int most = 0;
+        for (int i = 0; i < 3000 && most < 4; i++)
+        {
+            Drive.Step(g);
+            var air = (System.Collections.IEnumerable)Drive.Field(g, "air");
+            // The weavers of one line share their base height.
+            most = Math.Max(most, air.Cast<object>()
+                .Where(a => (int)Drive.Field(a, "kind") == 2 && !(bool)Drive.Field(a, "dead") && (float)Drive.Field(a, "x") is >= 0 and <= 240)
+                .GroupBy(a => (float)Drive.Field(a, "baseY")).Select(line => line.Count()).DefaultIfEmpty(0).Max());
+        }
+        Assert.Equal(4, most);
+    }
 }
