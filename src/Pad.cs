@@ -100,6 +100,7 @@ public static class Pad
         if (Scripted) {   // scripted mode: Script[] drives, no real input
             for (int i = 0; i < N; i++) cur[i] = Script[i];
             Stick = new Vector2(DX, DY);   // float, like the controller path — never int
+            if (Stick.sqrMagnitude > 1f) Stick.Normalize();
             return;
         }
         // While unfocused there is no keyboard or legacy joystick input, and XInput pads are only

@@ -78,4 +78,47 @@ public class AppTests
         var clips = err.Split('\n').Where(l => l.StartsWith("speaker: ")).Select(l => l.Split(' ')[1]);
         Assert.Equal(new[] { "select", "start", "pause", "pause", "move", "start", "pause", "move", "move", "move", "select" }, clips);
     }
+
+    static readonly string[] None = new string[0];
+
+    /// <summary>The bezel's right margin: the game's title and help, or CONTROLS on the menu.</summary>
+    static byte[] RightMargin(byte[] png) => Cabinet.Region(png, 760, 0, 200, 720);
+
+    [Fact]
+    public void MenuWrapsOverItsSevenItems()
+    {
+        // Up from the first game is QUIT, which ends the program before the shot.
+        Assert.Null(Cabinet.Shot(Cabinet.Press("UpArrow", "Return"), "--shot-frame", "60"));
+        // Down from QUIT is the first game.
+        Assert.Equal(RightMargin(Cabinet.Shot(None, "--start-game", "0", "--shot-frame", "60")),
+            RightMargin(Cabinet.Shot(Cabinet.Press("Escape", "DownArrow", "Return"), "--shot-frame", "60")));
+    }
+
+    [Fact]
+    public void StartGameOutOfRangeOrNotANumberLeavesTheMenu()
+    {
+        byte[] menu = Cabinet.Shot(None);
+        foreach (string arg in new[] { "5", "-1", "two" })
+            Assert.Equal(menu, Cabinet.Shot(None, "--start-game", arg));
+    }
+
+    [Fact]
+    public void ShotFrameOfTenOrLessIsIgnored()
+    {
+        byte[] at120 = Cabinet.Shot(None);
+        Assert.Equal(at120, Cabinet.Shot(None, "--shot-frame", "10"));
+        Assert.NotEqual(at120, Cabinet.Shot(None, "--shot-frame", "11"));
+    }
+
+    [Fact]
+    public void PauseRestartStartsTheSameGameAfresh()
+    {
+        // STAR SWARM has scored by the time it is paused and restarted; 100 frames on, its score and
+        // the bezel are those of a new game of it.
+        byte[] fresh = Cabinet.Shot(None, "--start-game", "1", "--shot-frame", "100");
+        byte[] restarted = Cabinet.Shot(Enumerable.Repeat("Space", 330).Concat(Cabinet.Press("P", "DownArrow", "Return")),
+            "--start-game", "1", "--shot-frame", "439");
+        Assert.Equal(RightMargin(fresh), RightMargin(restarted));
+        Assert.Equal(Cabinet.Region(fresh, 210, 0, 135, 45), Cabinet.Region(restarted, 210, 0, 135, 45));
+    }
 }

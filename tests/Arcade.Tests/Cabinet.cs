@@ -19,6 +19,21 @@ static class Cabinet
 
     public static ImageResult Png(string path) => ImageResult.FromMemory(File.ReadAllBytes(path), ColorComponents.RedGreenBlue);
 
+    /// <summary>The PNG written by a screenshot run, or null when the program ended before the shot.</summary>
+    public static byte[] Shot(IEnumerable<string> feed, params string[] args)
+    {
+        string home = NewHome(), shot = Path.Combine(home, "shot.png");
+        Run(home, feed, args.Concat(new[] { "--screenshot", "shot.png" }).ToArray());
+        return File.Exists(shot) ? File.ReadAllBytes(shot) : null;
+    }
+
+    /// <summary>The RGB bytes of a rectangle of a 960x720 screenshot.</summary>
+    public static byte[] Region(byte[] png, int x, int y, int w, int h)
+    {
+        var img = ImageResult.FromMemory(png, ColorComponents.RedGreenBlue);
+        return Enumerable.Range(y, h).SelectMany(row => img.Data.Skip((row * img.Width + x) * 3).Take(w * 3)).ToArray();
+    }
+
     public static string Prefs(string home) => Path.Combine(home, ".config", "arcade", "prefs.txt");
 
     /// <summary>Runs the program to its end on the key feed, one frame a line; returns its standard error.</summary>
