@@ -1,6 +1,7 @@
 // Engine stand-in (not the Unity engine): the player's part. It puts ArcadeApp on a GameObject
 // and runs frames until Application.Quit() is called.
 using System.Collections;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -30,9 +31,9 @@ namespace UnityEngine
             }
         }
 
-        static System.Collections.Generic.List<MonoBehaviour> Behaviours()
+        static List<MonoBehaviour> Behaviours()
         {
-            var list = new System.Collections.Generic.List<MonoBehaviour>();
+            var list = new List<MonoBehaviour>();
             foreach (var go in GameObject.all)
                 foreach (var c in go.components)
                     if (c is MonoBehaviour b) list.Add(b);

@@ -8,7 +8,7 @@ public class AppTests
     public void SelfTestWritesSixPassedSteps()
     {
         string home = Cabinet.NewHome();
-        Cabinet.Run(home, new string[0], "--self-test", "report.json");
+        Cabinet.Run(home, None, "--self-test", "report.json");
         using var report = JsonDocument.Parse(File.ReadAllText(Path.Combine(home, "report.json")));
         var steps = report.RootElement.GetProperty("steps").EnumerateArray().ToList();
         Assert.Equal(new[] { "move", "act", "hud", "menu", "other-games", "no-errors" },
@@ -21,7 +21,7 @@ public class AppTests
     public void ScreenshotShowsTheMenu()
     {
         string home = Cabinet.NewHome();
-        Cabinet.Run(home, new string[0], "--screenshot", "menu.png");
+        Cabinet.Run(home, None, "--screenshot", "menu.png");
         var png = Cabinet.Png(Path.Combine(home, "menu.png"));
         Assert.Equal((960, 720), (png.Width, png.Height));
         // The canvas is 240x320 scaled by 2.25 from x 210: the first game's box against the empty
@@ -58,7 +58,7 @@ public class AppTests
         Cabinet.Run(home, Cabinet.Press("Return").Concat(Cabinet.Idle(3400)).Concat(Cabinet.Press("Escape", "Return")));
         Assert.Contains("hi_maze=10", File.ReadAllLines(Cabinet.Prefs(home)));
 
-        Cabinet.Run(home, new string[0], "--screenshot", "menu.png");
+        Cabinet.Run(home, None, "--screenshot", "menu.png");
         Cabinet.Run(fresh, new string[0], "--screenshot", "menu.png");
         var shown = Cabinet.Png(Path.Combine(home, "menu.png"));
         var plain = Cabinet.Png(Path.Combine(fresh, "menu.png"));
