@@ -59,7 +59,7 @@ public class AppTests
         Assert.Contains("hi_maze=10", File.ReadAllLines(Cabinet.Prefs(home)));
 
         Cabinet.Run(home, None, "--screenshot", "menu.png");
-        Cabinet.Run(fresh, new string[0], "--screenshot", "menu.png");
+        Cabinet.Run(fresh, None, "--screenshot", "menu.png");
         var shown = Cabinet.Png(Path.Combine(home, "menu.png"));
         var plain = Cabinet.Png(Path.Combine(fresh, "menu.png"));
         // The menus differ, and only in the HI box of the first game (canvas x 160..216, y 85..92, give or take a pixel).
