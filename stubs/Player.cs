@@ -16,12 +16,13 @@ namespace UnityEngine
                 Input.NextFrame();
                 Time.unscaledDeltaTime = 1f / 60f;
                 Time.unscaledTime += Time.unscaledDeltaTime;
-                foreach (var b in Behaviours()) b.Call("Update");
+                var behaviours = Behaviours();
+                foreach (var b in behaviours) b.Call("Update");
                 var cam = Camera.main;
                 GL.Clear(cam != null ? cam.backgroundColor : Color.black);
                 Event.current = repaint;
-                foreach (var b in Behaviours()) b.Call("OnGUI");
-                foreach (var b in Behaviours())
+                foreach (var b in behaviours) b.Call("OnGUI");
+                foreach (var b in behaviours)
                 {
                     var waiting = b.endOfFrame.ToArray();
                     b.endOfFrame.Clear();
