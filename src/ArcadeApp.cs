@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using UnityEngine;
 
 /// <summary>Root MonoBehaviour: fixed 240x320 logical canvas, game state machine.</summary>
@@ -523,9 +524,10 @@ public class ArcadeApp : MonoBehaviour
     }
 
     /// <summary>
-    /// Escapes backslash and double quote so the text can sit inside a JSON string.
+    /// Escapes backslash, double quote and control characters so the text can sit inside a JSON string.
     /// </summary>
-    static string Esc(string s) => s.Replace("\\", "\\\\").Replace("\"", "\\\"");
+    static string Esc(string s) => Regex.Replace(s.Replace("\\", "\\\\").Replace("\"", "\\\""),
+        @"[\x00-\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4"));
 
     void AddResult(string step, bool passed, string detail)
     {
