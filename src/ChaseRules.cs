@@ -46,7 +46,7 @@ public static class ChaseRules
     {
         // For level 1 and below, bugId 1 gets 0, bugId 2 gets 30 and any other id gets 60.
         if (level <= 1) return bugId == 2 ? 30 : (bugId == 1 ? 0 : 60);
-        if (level == 2) return bugId == 3 ? PowerPts : 0;
+        if (level == 2) return bugId == 3 ? 50 : 0;
         return 0;
     }
     public static float IdleRelease(int level) => level <= 4 ? 4f : 3f;

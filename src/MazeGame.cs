@@ -105,7 +105,7 @@ public class MazeGame : ArcadeGame
     private int phase;                 // index into Phases
     private float phaseT;
     private float frightT;             // seconds left in the current fright
-    private int chain;                 // ghosts eaten on one fright
+    private int chain;                 // bugs eaten on one fright
 
     // ---- bonus fruit --------------------------------------------------------
     private static readonly Spr[] Bonus = new Spr[]
@@ -407,11 +407,11 @@ public class MazeGame : ArcadeGame
         popPts = pts; popT = 1.2f; popPos = new Vector2 (x, y);
     }
 
-    /// <summary>This screen's speeds, from ChaseRules, x9.375 native px/sec.</summary>
+    /// <summary>This screen's speeds, from ChaseRules, in tiles per second.</summary>
     private float PlayerSpeed ()
     {
         ChaseRules.Speeds s = ChaseRules.SpeedsFor (Level);
-        return (frightT > 0f ? s.playerFright : s.player) * 9.375f * D;
+        return (frightT > 0f ? s.playerFright : s.player) * ChaseRules.FullSpeedTilesPerSec * D;
     }
 
     private float BugSpeed (Bug b)
@@ -420,7 +420,7 @@ public class MazeGame : ArcadeGame
         // at the same rate.
         if (b.house == 3) return 15f;            // eaten: fast back to the house
         ChaseRules.Speeds s = ChaseRules.SpeedsFor (Level);
-        float unit = 9.375f * D;                 // the base 9.375 px/s unit
+        float unit = ChaseRules.FullSpeedTilesPerSec * D;
         // Columns 0-4 and 18-22 of row 9 are the '_' runs; this is tested before fright and anger,
         // so every bug slows down there.
         bool tunnel = Ty (b.y) == TROW && (Tx (b.x) <= 4 || Tx (b.x) >= 18);
@@ -567,18 +567,18 @@ public class MazeGame : ArcadeGame
         Actions++;
         if (c == '.')
         {
-            AddScore (10);
+            AddScore (ChaseRules.DotPts);
             pauseFrames = 1;                 // one frame's pause, the chomp
             Sfx.Play ("dot", 0.6f);
         }
         else
         {
-            AddScore (50);
+            AddScore (ChaseRules.PowerPts);
             pauseFrames = 3;                 // three frames' pause on a power cell
             StartFright ();
         }
         // The counts are per level and survive deaths; a second trigger restarts the 9.5 s timer.
-        if (levelDots == 70 || levelDots == 170) bonusT = 9.5f;
+        if (levelDots == ChaseRules.BonusAt1 || levelDots == ChaseRules.BonusAt2) bonusT = 9.5f;
     }
 
     private void StartFright ()
@@ -605,11 +605,11 @@ public class MazeGame : ArcadeGame
     private void UpdateBugs ()
     {
         // only the first bug still at home may be released on this step
-        Bug sparky = null;
+        Bug next = null;
         // Array order, so a lower id is always released before a higher one.
-        foreach (Bug b in bugs) if (b.house == 0) { sparky = b; break; }
+        foreach (Bug b in bugs) if (b.house == 0) { next = b; break; }
         // Resetting the idle timer means each bug waits its own full idle time.
-        if (sparky != null && ShouldRelease (sparky)) { sparky.house = 1; noDotT = 0f; }
+        if (next != null && ShouldRelease (next)) { next.house = 1; noDotT = 0f; }
 
         foreach (Bug b in bugs)
         {
@@ -735,7 +735,7 @@ public class MazeGame : ArcadeGame
             int ddx = Tx (b.x) - ptx, ddy = Ty (b.y) - pty;
             // Distances are squared tiles: 8 tiles or farther it chases the player, closer than
             // that it heads for its corner.
-            if (ddx * ddx + ddy * ddy >= 8 * 8) { gx = ptx; gy = pty; }  // out of 8-tile range
+            if (ddx * ddx + ddy * ddy >= ChaseRules.WanderRadiusSq) { gx = ptx; gy = pty; }  // out of 8-tile range
             else { gx = b.cx; gy = b.cy; }
             break;
         }
@@ -758,7 +758,7 @@ public class MazeGame : ArcadeGame
                     b.fright = false; b.house = 3;
                     // Points double per bug on one fright and are capped after the fourth: 200,
                     // 400, 800, 1600, then 1600 again.
-                    int pts = 200 << chain;
+                    int pts = ChaseRules.FirstBugPts << chain;
                     if (chain < 3) chain++;
                     AddScore (pts); Hits++;
                     Pop (pts, b.x, b.y);
