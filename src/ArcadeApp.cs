@@ -166,7 +166,7 @@ public class ArcadeApp : MonoBehaviour
 
     void StepOnce()
     {
-        Pad.Poll(1f / 60f);
+        Pad.Poll(ArcadeGame.DT);
 
         // The test advances after Poll, so buttons it holds are read on the next step's Poll; each
         // yield in SelfTest equals one 60 Hz step.
@@ -180,8 +180,8 @@ public class ArcadeApp : MonoBehaviour
 
         if (Pad.Pressed(Btn.Fullscreen)) ToggleFullscreen();
 
-        modeT += 1f / 60f;
-        menuT += 1f / 60f;
+        modeT += ArcadeGame.DT;
+        menuT += ArcadeGame.DT;
         for (int i = 0; i < stars.Length; i++)
         {
             var vScroll = stars[i];

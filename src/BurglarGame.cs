@@ -366,7 +366,7 @@ public class BurglarGame : ArcadeGame
             // again.
             pl.vy = ShaftHalf; pl.bounces = 0;
         }
-        if (Pad.Pressed(4)) TryDoor();
+        if (Pad.Pressed(Btn.A)) TryDoor();
         foreach (var it in items)
         {
             if (it.taken || it.floor != pl.floor) continue;
