@@ -184,12 +184,12 @@ public class ArcadeApp : MonoBehaviour
         menuT += ArcadeGame.DT;
         for (int i = 0; i < stars.Length; i++)
         {
-            var vScroll = stars[i];
-            vScroll.y += vScroll.z * 0.5f;
+            var star = stars[i];
+            star.y += star.z * 0.5f;
             // A star that falls off the bottom restarts at the top at a scrambled column; with a
             // width of 240, x = 10 becomes (70 + 31) % 240 = 101.
-            if (vScroll.y > Gfx.H) { vScroll.y = 0; vScroll.x = (vScroll.x * 7 + 31) % Gfx.W; }
-            stars[i] = vScroll;
+            if (star.y > Gfx.H) { star.y = 0; star.x = (star.x * 7 + 31) % Gfx.W; }
+            stars[i] = star;
         }
 
         switch (mode)
@@ -338,20 +338,20 @@ public class ArcadeApp : MonoBehaviour
     {
         // Four bands cover the screen outside the scaled canvas, which spans OX..OX+W*Scale and
         // OY..OY+H*Scale.
-        float vSw = Gfx.SW, vSH = Gfx.SH, sc = Gfx.Scale, vOx = Gfx.OX, vOY = Gfx.OY;
-        var vBack = new Color(0.05f, 0.02f, 0.09f, 1f);
-        Gfx.ScreenRect(0, 0, vSw, vOY, vBack);
-        Gfx.ScreenRect(0, vOY + Gfx.H * sc, vSw, vSH - (vOY + Gfx.H * sc), vBack);
-        Gfx.ScreenRect(0, vOY, vOx, Gfx.H * sc, vBack);
-        Gfx.ScreenRect(vOx + Gfx.W * sc, vOY, vSw - (vOx + Gfx.W * sc), Gfx.H * sc, vBack);
+        float sw = Gfx.SW, sh = Gfx.SH, sc = Gfx.Scale, ox = Gfx.OX, oy = Gfx.OY;
+        var back = new Color(0.05f, 0.02f, 0.09f, 1f);
+        Gfx.ScreenRect(0, 0, sw, oy, back);
+        Gfx.ScreenRect(0, oy + Gfx.H * sc, sw, sh - (oy + Gfx.H * sc), back);
+        Gfx.ScreenRect(0, oy, ox, Gfx.H * sc, back);
+        Gfx.ScreenRect(ox + Gfx.W * sc, oy, sw - (ox + Gfx.W * sc), Gfx.H * sc, back);
 
-        var frame = Gfx.Hsv(menuT * 0.05f, 0.7f, 0.9f);
-        Gfx.Frame(-2, -2, Gfx.W + 4, Gfx.H + 4, 1, frame);
-        Gfx.Frame(-4, -4, Gfx.W + 8, Gfx.H + 8, 1, new Color(frame.r, frame.g, frame.b, 0.35f));
+        var rim = Gfx.Hsv(menuT * 0.05f, 0.7f, 0.9f);
+        Gfx.Frame(-2, -2, Gfx.W + 4, Gfx.H + 4, 1, rim);
+        Gfx.Frame(-4, -4, Gfx.W + 8, Gfx.H + 8, 1, new Color(rim.r, rim.g, rim.b, 0.35f));
 
         // room is the side margin in canvas units. Below 70 the labels would not fit, so only the
         // surround and the frame are drawn.
-        float room = vOx / sc;
+        float room = ox / sc;
         if (room < 70) return;
         // Negative canvas x lands in the left margin; -room/2 is its centre.
         float left = -room / 2;
@@ -438,14 +438,14 @@ public class ArcadeApp : MonoBehaviour
         {
             var g = games[i];
             float y = 80 + i * 32;
-            bool vSel = sel == i;
-            Color pred = vSel ? Gfx.Hsv(menuT * 0.4f, 0.6f, 1f) : new Color(0.35f, 0.3f, 0.5f, 1f);
-            Gfx.Rect(18, y, 204, 28, vSel ? new Color(0.15f, 0.08f, 0.25f, 1f) : new Color(0.07f, 0.04f, 0.12f, 1f));
-            Gfx.Frame(18, y, 204, 28, 1, pred);
+            bool selected = sel == i;
+            Color edge = selected ? Gfx.Hsv(menuT * 0.4f, 0.6f, 1f) : new Color(0.35f, 0.3f, 0.5f, 1f);
+            Gfx.Rect(18, y, 204, 28, selected ? new Color(0.15f, 0.08f, 0.25f, 1f) : new Color(0.07f, 0.04f, 0.12f, 1f));
+            Gfx.Frame(18, y, 204, 28, 1, edge);
             Gfx.Rect(22, y + 3, 22, 22, Color.black);
             Gfx.Sprite(g.Icon, 33, y + 14, g.IconTint, false,
-                vSel ? 1.3f + 0.1f * Mathf.Sin(menuT * 6f) : 1.2f, 0, 1f);
-            Gfx.Text(g.Title, 50, y + 5, vSel ? g.Accent : Gfx.Hex("#c0b8d8"), 1, TextAnchor.UpperLeft);
+                selected ? 1.3f + 0.1f * Mathf.Sin(menuT * 6f) : 1.2f, 0, 1f);
+            Gfx.Text(g.Title, 50, y + 5, selected ? g.Accent : Gfx.Hex("#c0b8d8"), 1, TextAnchor.UpperLeft);
             Gfx.Text(g.Blurb, 50, y + 16, Gfx.Hex("#807898"), 0.8f, TextAnchor.UpperLeft);
             Gfx.Text("HI " + g.Hi, 216, y + 5, Gfx.Hex("#a0a0b0"), 0.8f, TextAnchor.UpperRight);
         }
@@ -453,9 +453,9 @@ public class ArcadeApp : MonoBehaviour
         string[] extra = { "OPTIONS", "QUIT" };
         for (int i = 0; i < 2; i++)
         {
-            bool vSel = sel == games.Length + i;
-            Gfx.Text((vSel ? "> " : "  ") + extra[i] + (vSel ? " <" : "  "), 120, oy + i * 12,
-                vSel ? Gfx.Hex("#ffe040") : Gfx.Hex("#8080a0"), 1, TextAnchor.UpperCenter);
+            bool selected = sel == games.Length + i;
+            Gfx.Text((selected ? "> " : "  ") + extra[i] + (selected ? " <" : "  "), 120, oy + i * 12,
+                selected ? Gfx.Hex("#ffe040") : Gfx.Hex("#8080a0"), 1, TextAnchor.UpperCenter);
         }
         // Blinks once a second: shown for 0.5 s, hidden for 0.5 s.
         if ((int)(menuT * 2) % 2 == 0)
@@ -480,12 +480,12 @@ public class ArcadeApp : MonoBehaviour
         for (int i = 0; i < labels.Length; i++)
         {
             float y = 120 + i * 22;
-            bool vSel = optSel == i;
-            if (vSel) Gfx.Rect(20, y - 5, 200, 17, new Color(0.2f, 0.1f, 0.3f, 1f));
-            Gfx.Text(labels[i], 30, y, vSel ? Color.white : Gfx.Hex("#9090b0"), 1, TextAnchor.UpperLeft);
+            bool selected = optSel == i;
+            if (selected) Gfx.Rect(20, y - 5, 200, 17, new Color(0.2f, 0.1f, 0.3f, 1f));
+            Gfx.Text(labels[i], 30, y, selected ? Color.white : Gfx.Hex("#9090b0"), 1, TextAnchor.UpperLeft);
             if (vals[i].Length > 0)
-                Gfx.Text((vSel ? "< " : "") + vals[i] + (vSel ? " >" : ""), 210, y,
-                    vSel ? Gfx.Hex("#ffe040") : Gfx.Hex("#c0c0d0"), 1, TextAnchor.UpperRight);
+                Gfx.Text((selected ? "< " : "") + vals[i] + (selected ? " >" : ""), 210, y,
+                    selected ? Gfx.Hex("#ffe040") : Gfx.Hex("#c0c0d0"), 1, TextAnchor.UpperRight);
         }
         Gfx.Text("DIFFICULTY CHANGES THE SPEED", 120, 270, Gfx.Hex("#707090"), 1, TextAnchor.UpperCenter);
         Gfx.Text("OF EVERY ENEMY", 120, 280, Gfx.Hex("#707090"), 1, TextAnchor.UpperCenter);
