@@ -23,7 +23,7 @@ public class LancerGame : ArcadeGame
     private const float ScrollSpeed = 32f;
     private const float AreaLen = 1800f;
     private const float SightDist = 72f;
-    private const float HW = Gfx.W, H = Gfx.H;
+    private const float W = Gfx.W, H = Gfx.H;
 
     private float scroll;
     private float px, py;
@@ -105,7 +105,7 @@ public class LancerGame : ArcadeGame
         // inclusive, and the same cell always gives the same value.
         int n = x * 374761393 + y * 668265263;
         n = (n ^ (int)((uint)n >> 13)) * 1274126177;
-        return (float)(uint)((n ^ (int)((uint)n >> 16)) & 0xffff) / 65535f;
+        return ((n ^ (int)((uint)n >> 16)) & 0xffff) / 65535f;
     }
     // 0 grass,1 water,2 sand,3 forest,4 runway(per area)
     int Terrain(int c, int r)
@@ -113,8 +113,8 @@ public class LancerGame : ArcadeGame
         // Same area number as Area, computed from the row's world y. Every third area, starting at
         // 1, has runways in columns 4 and 10 and no river.
         int area = (int)((r * 16f) / AreaLen);
-        bool isSpot = area % 3 == 1;
-        if (!isSpot)
+        bool hasRunways = area % 3 == 1;
+        if (!hasRunways)
         {
             // The river's centre column wanders about 7 ± 6.5. Cells within 1.2 columns of it are
             // water, and cells within 1.9 are sand banks.
@@ -125,7 +125,7 @@ public class LancerGame : ArcadeGame
             if (w < 1.9f)
                 return 2;
         }
-        if (isSpot)
+        if (hasRunways)
         {
             if (c == 4 || c == 10)
                 return 4;
@@ -245,13 +245,13 @@ public class LancerGame : ArcadeGame
             int roll = rng.Next(10);
             // Kind odds out of 10: 4 for kind 0, 2 for kind 1, 3 for kind 2 and 1 for kind 3.
             int kind = roll < 4 ? 0 : (roll < 6 ? 1 : (roll < 9 ? 2 : 3));
-            float x = 16f + (float)rng.NextDouble() * (HW - 32f);
+            float x = 16f + (float)rng.NextDouble() * (W - 32f);
             // 72 and 168 are the centres of runway columns 4 and 10.
             if (kind == 2 && area % 3 == 1)
                 x = rng.Next(2) == 0 ? 72f : 168f; // over the land strip
             int t = Terrain((int)(x / 16f), row);
             if (t == 1)
-                x = Mathf.Repeat(x + 64f, HW - 32f) + 16f;
+                x = Mathf.Repeat(x + 64f, W - 32f) + 16f;
             gnd.Add(new Gnd
             {
                 kind = kind, x = x, wy = wy,
@@ -281,7 +281,7 @@ public class LancerGame : ArcadeGame
             case 0:
             {
                 int n = 2 + rng.Next(3);
-                float x0 = 30f + (float)rng.NextDouble() * (HW - 60f);
+                float x0 = 30f + (float)rng.NextDouble() * (W - 60f);
                 // With n 3 the offsets are -24, -8 and +8 px, so the row sits slightly left of x0.
                 // Each plane starts 14 px higher than the one before.
                 for (int i = 0; i < n; i++)
@@ -297,7 +297,7 @@ public class LancerGame : ArcadeGame
                 int n = 1 + rng.Next(2);
                 for (int i = 0; i < n; i++)
                 {
-                    float x0 = 20f + (float)rng.NextDouble() * (HW - 40f);
+                    float x0 = 20f + (float)rng.NextDouble() * (W - 40f);
                     // Aims from the spawn point (x0, -10) at the player. Later darts spawn higher
                     // but keep the same heading.
                     Vector2 d = new Vector2(px - x0, py + 10f).normalized * 210f * D;
@@ -314,7 +314,7 @@ public class LancerGame : ArcadeGame
                 for (int i = 0; i < 4; i++)
                     air.Add(new Air
                     {
-                        kind = 2, x = fromLeft ? -10f - i * 18f : HW + 10f + i * 18f,
+                        kind = 2, x = fromLeft ? -10f - i * 18f : W + 10f + i * 18f,
                         baseY = y0, y = y0, vx = (fromLeft ? 80f : -80f) * D,
                         hp = 1, t = i * 0.3f,
                     });
@@ -326,7 +326,7 @@ public class LancerGame : ArcadeGame
                 // kills the player while it stays in play.
                 air.Add(new Air
                 {
-                    kind = 3, x = 30f + (float)rng.NextDouble() * (HW - 60f), y = -8f,
+                    kind = 3, x = 30f + (float)rng.NextDouble() * (W - 60f), y = -8f,
                     vy = 40f, hp = 999, t = (float)rng.NextDouble() * 6f,
                 });
                 break;
@@ -347,7 +347,7 @@ public class LancerGame : ArcadeGame
             if (o.kind == 2)
             {
                 o.x += o.vx * DT;
-                if (o.x < 12f || o.x > HW - 12f) o.vx = -o.vx;
+                if (o.x < 12f || o.x > W - 12f) o.vx = -o.vx;
             }
             bool shoots = o.kind == 0 || o.kind == 2;
             // Ground guns fire only while on screen and at least 30 px above the player. Their
@@ -392,7 +392,7 @@ public class LancerGame : ArcadeGame
                     break;
                 case 2:
                     o.y = o.baseY + Mathf.Sin(o.t * 3f) * 20f;
-                    if (!o.fired && o.x > 60f && o.x < HW - 60f && rng.NextDouble() < 0.01)
+                    if (!o.fired && o.x > 60f && o.x < W - 60f && rng.NextDouble() < 0.01)
                     {
                         o.fired = true;
                         if (alive)
@@ -408,7 +408,7 @@ public class LancerGame : ArcadeGame
             // The grace of 0.5 s in play (age, not t, which starts at a weaver's sine phase) lets
             // waves start outside the removal bounds. For example, the fourth weaver starts at x
             // -64, past -50.
-            if (o.dead || (o.age > 0.5f && (o.y > H + 20f || o.y < -60f || o.x < -50f || o.x > HW + 50f)))
+            if (o.dead || (o.age > 0.5f && (o.y > H + 20f || o.y < -60f || o.x < -50f || o.x > W + 50f)))
                 air.RemoveAt(i);
         }
     }
@@ -424,7 +424,7 @@ public class LancerGame : ArcadeGame
         {
             // Bastion coordinates are in screen space and do not scroll, so the bomb and sight
             // checks compare them with screen y directly.
-            bastion = new Bastion { x = HW / 2f, y = -40f, area = a };
+            bastion = new Bastion { x = W / 2f, y = -40f, area = a };
             for (int i = 0; i < 4; i++)
                 bastion.tur[i] = true;
             bastion.core = true;
@@ -444,7 +444,7 @@ public class LancerGame : ArcadeGame
                 if (b.y >= 78f) { b.state = 1; b.t = 0f; }
                 break;
             case 1:
-                b.x = HW / 2f + Mathf.Sin(b.t * 0.6f) * 20f;
+                b.x = W / 2f + Mathf.Sin(b.t * 0.6f) * 20f;
                 b.fireT -= DT;
                 if (b.fireT <= 0f && alive)
                 {
@@ -520,7 +520,7 @@ public class LancerGame : ArcadeGame
         {
             var b = shots[i];
             b.x += b.vx * DT; b.y += b.vy * DT;
-            if (b.y > H + 10f || b.y < -10f || b.x < -10f || b.x > HW + 10f)
+            if (b.y > H + 10f || b.y < -10f || b.x < -10f || b.x > W + 10f)
                 shots.RemoveAt(i);
         }
     }
@@ -533,11 +533,10 @@ public class LancerGame : ArcadeGame
         if (bombT < 0.5f)
             return;
         bombOn = false;
-        float dx = bombX;
         // Screen y is recomputed at impact, so the bomb lands 16 px (ScrollSpeed * 0.5 s) below
         // where the sight was at release.
-        float dyw = bombWY, dsy = ScreenY(dyw);
-        booms.Add(new Boom { x = dx, y = dsy, ground = true });
+        float dsy = ScreenY(bombWY);
+        booms.Add(new Boom { x = bombX, y = dsy, ground = true });
         Sfx.Play("boom", 1f);
         foreach (var o in gnd)
         {
@@ -545,7 +544,7 @@ public class LancerGame : ArcadeGame
                 continue;
             // Hit boxes are in screen space: ±11 px for ground targets, ±9 for turrets and ±8 for
             // the core. One bomb can destroy several targets.
-            if (Mathf.Abs(o.x - dx) < 11f && Mathf.Abs(ScreenY(o.wy) - dsy) < 11f)
+            if (Mathf.Abs(o.x - bombX) < 11f && Mathf.Abs(ScreenY(o.wy) - dsy) < 11f)
             {
                 o.dead = true; Hits++;
                 int pts = o.kind == 0 ? 400 : (o.kind == 1 ? 300 : (o.kind == 2 ? 600 : 2000));
@@ -556,36 +555,35 @@ public class LancerGame : ArcadeGame
         }
         if (bastion != null && bastion.state < 3)
         {
-            var bb = bastion;
             // The bastion does not scroll, so it is tested against the sight's row at release.
             float sy = bombFrom.y - SightDist;
             for (int i = 0; i < 4; i++)
             {
-                if (!bb.tur[i])
+                if (!bastion.tur[i])
                     continue;
-                float tx = bb.x + TurOff[i].x, ty = bb.y + TurOff[i].y;
-                if (Mathf.Abs(tx - dx) < 9f && Mathf.Abs(ty - sy) < 9f)
+                float tx = bastion.x + TurOff[i].x, ty = bastion.y + TurOff[i].y;
+                if (Mathf.Abs(tx - bombX) < 9f && Mathf.Abs(ty - sy) < 9f)
                 {
-                    bb.tur[i] = false; AddScore(300); Hits++;
+                    bastion.tur[i] = false; AddScore(300); Hits++;
                     booms.Add(new Boom { x = tx, y = ty });
                 }
             }
-            if (bb.core && Mathf.Abs(bb.x - dx) < 8f && Mathf.Abs(bb.y - sy) < 8f)
+            if (bastion.core && Mathf.Abs(bastion.x - bombX) < 8f && Mathf.Abs(bastion.y - sy) < 8f)
             {
                 // State 3 stops drawing and firing, and UpdateBastion clears the bastion after 1.4
                 // s.
-                bb.core = false; bb.state = 3; bb.t = 0f;
+                bastion.core = false; bastion.state = 3; bastion.t = 0f;
                 Hits++;
                 // The core is worth 4000 plus 500 per turret already bombed, so with all four gone
                 // it gives 6000. That comes on top of the 300 already scored for each turret.
                 int pts = 4000;
                 for (int i = 0; i < 4; i++)
-                    if (!bb.tur[i])
+                    if (!bastion.tur[i])
                         pts += 500;
                 AddScore(pts);
-                popPts = pts; popT = 2.0f; popPos = new Vector2(bb.x, bb.y);
+                popPts = pts; popT = 2.0f; popPos = new Vector2(bastion.x, bastion.y);
                 for (int i = 0; i < 6; i++)
-                    booms.Add(new Boom { x = bb.x + (i - 3) * 9, y = bb.y + (i % 2) * 8 - 4, big = true });
+                    booms.Add(new Boom { x = bastion.x + (i - 3) * 9, y = bastion.y + (i % 2) * 8 - 4, big = true });
                 Sfx.Play("bigboom", 1f);
             }
         }
@@ -704,8 +702,7 @@ public class LancerGame : ArcadeGame
             // The bomb is drawn on a straight line from the release point to the moving target,
             // shrinking from a 2.5 px to a 1 px radius.
             float t = bombT / 0.5f;
-            Vector2 t2 = new Vector2(bombX, ScreenY(bombWY));
-            Vector2 cur = Vector2.Lerp(bombFrom, t2, t);
+            Vector2 cur = Vector2.Lerp(bombFrom, new Vector2(bombX, ScreenY(bombWY)), t);
             Gfx.Circle(cur.x, cur.y, 2.5f - 1.5f * t, Gfx.Hex("#ffe040"));
         }
         if (alive)
@@ -733,7 +730,7 @@ public class LancerGame : ArcadeGame
             DrawSight();
         if (popT > 0f)
             Gfx.Text(popPts.ToString(), popPos.x, popPos.y - 12f, Gfx.Hex("#ffe040"), 1f, 1);
-        Gfx.Rect(0, 0f, HW, 22f, new Color(0, 0, 0, .55f));
+        Gfx.Rect(0, 0f, W, 22f, new Color(0, 0, 0, .55f));
         DrawTopHud();
         DrawLives(Ship, Color.white, 12f, H - 9, 13f, 0.7f);
 
