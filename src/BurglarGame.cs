@@ -248,9 +248,9 @@ public class BurglarGame : ArcadeGame
             if (i >= 5) c = (r.Next(5), r.Next(2) * 2); // east or west hall
             if (c.Item2 == 1) c.Item2 = r.Next(2) * 2;
             // Doors only go in the end segments, one per tile.
-            bool shaftish = false;
-            foreach (var o in doors) if (o.floor == c.Item1 && o.seg == c.Item2) shaftish = true;
-            if (shaftish) continue;
+            bool duplicate = false;
+            foreach (var o in doors) if (o.floor == c.Item1 && o.seg == c.Item2) duplicate = true;
+            if (duplicate) continue;
             float x = (Seg[c.Item2, 0] + Seg[c.Item2, 1]) * 0.5f;
             doors.Add(new Door { floor = c.Item1, seg = c.Item2, x = x, power = i == glowing });
         }
@@ -276,10 +276,9 @@ public class BurglarGame : ArcadeGame
         {
             // Only hound 0 starts on a floor. Hound i stays out for 1.5·i s and then enters at the
             // top of the east shaft, which replaces the x and floor set here.
-            var ho = new Hound { x = i % 2 == 0 ? 200f : 40f, floor = i % 3,
+            hounds.Add(new Hound { x = i % 2 == 0 ? 200f : 40f, floor = i % 3,
                 y = FloorY[i % 3], face = i % 2 == 0 ? -1 : 1,
-                goneT = i * 1.5f, gone = i > 0 }; // later hounds emerge later
-            hounds.Add(ho);
+                goneT = i * 1.5f, gone = i > 0 }); // later hounds emerge later
         }
         foreach (var d in doors) { d.open = false; d.openT = 0; }
         st = St.Ready; stT = 0; fallingDeath = false;
@@ -354,9 +353,7 @@ public class BurglarGame : ArcadeGame
         if (pl.InShaft) { UpdateBounce(pl, true); return; }
         int dx = Pad.DX;
         if (dx != 0) pl.face = dx;
-        float nx = pl.x + dx * 64f * DT;
-        nx = BlockByDoors(pl.floor, pl.x, nx);
-        pl.x = nx;
+        pl.x = BlockByDoors(pl.floor, pl.x, pl.x + dx * 64f * DT);
         // Stepping past a segment edge means stepping onto a trampoline.
         if (SegOf(pl.x) < 0)
         {
@@ -757,15 +754,14 @@ public class BurglarGame : ArcadeGame
         {
             // Fox.
             Spr fs = !pl.InShaft && Pad.DX != 0 && st == St.Play && (int)(animT * 8) % 2 == 0 ? Fox1 : Fox0;
-            // fx is a y coordinate: the live height while in a shaft or dying, otherwise the floor
-            // line.
-            float fx = pl.InShaft || st == St.Dying ? pl.y - 6 : FloorY[pl.floor] - 6;
+            // The live height while in a shaft or dying, otherwise the floor line.
+            float foxY = pl.InShaft || st == St.Dying ? pl.y - 6 : FloorY[pl.floor] - 6;
             // A caught burglar tumbles in place; a falling one is no longer
             // drawn once it has dropped off screen.
             if (st == St.Dying && !fallingDeath)
-                Gfx.Sprite(Fox0, pl.x, fx, Color.white, pl.face < 0, 1f, (int)(stT * 8) % 4);
+                Gfx.Sprite(Fox0, pl.x, foxY, Color.white, pl.face < 0, 1f, (int)(stT * 8) % 4);
             else if (st != St.Dying || pl.y <= 330)
-                Gfx.Sprite(fs, pl.x, fx, Color.white, pl.face < 0);
+                Gfx.Sprite(fs, pl.x, foxY, Color.white, pl.face < 0);
             // Points popups.
             if (popT > 0 && popText != null)
                 Gfx.Text(popText, popPos.x, popPos.y, Gfx.Hex("#7dfcff"), 1, 1);
