@@ -228,10 +228,10 @@ public class BumperGame : ArcadeGame
         if (crumbleT < 8f) return;
         crumbleT = 0;
         bool any = false;
-        // A tile's ring is its distance from the nearest border; 11 and 13 are GW-1 and GH-1.
+        // A tile's ring is its distance from the nearest border.
         for (int y = 0; y < GH; y++)
             for (int x = 0; x < GW; x++)
-                if (Mathf.Min(Mathf.Min(x, 11 - x), Mathf.Min(y, 13 - y)) == ring && tile[x, y])
+                if (Mathf.Min(Mathf.Min(x, GW - 1 - x), Mathf.Min(y, GH - 1 - y)) == ring && tile[x, y])
                 {
                     tile[x, y] = false;
                     crumble[x, y] = 1f;
@@ -420,7 +420,7 @@ public class BumperGame : ArcadeGame
                     }
                     continue;
                 }
-                int ring = Mathf.Min(Mathf.Min(x, 11 - x), Mathf.Min(y, 13 - y));
+                int ring = Mathf.Min(Mathf.Min(x, GW - 1 - x), Mathf.Min(y, GH - 1 - y));
                 Color c = ((x + y) % 2 == 0) ? lit : shade;
                 if (warn && ring == this.ring) c = Gfx.Hex("#a04060");
                 Gfx.Rect(px, py, TS, TS, c);

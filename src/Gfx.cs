@@ -19,8 +19,7 @@ public static class Gfx
     public static void Init() {
         var sh = Resources.Load<Shader>("ArcadeColor");
         if (sh == null) sh = Shader.Find("Hidden/Internal-Colored");
-        var m = new Material(sh) { hideFlags = HideFlags.HideAndDontSave };
-        mat = m;
+        mat = new Material(sh) { hideFlags = HideFlags.HideAndDontSave };
     }
     static Material mat;
 

@@ -30,7 +30,7 @@ public static class Pad
     static bool joyAxesOk = true;
     static readonly bool[] xOn = new bool[4];
 
-    /// Confirm moseying onward / skip a cutscene / advance attract mode.
+    /// A, B or Start went down on this poll.
     public static bool AnyPressed => Pressed(A) || Pressed(B) || Pressed(Start);
 
     // ---- XInput (direct P/Invoke). Tries whichever flavour is on the

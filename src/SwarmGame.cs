@@ -285,7 +285,7 @@ public class SwarmGame : ArcadeGame
     void UpdateFoe(Foe f)
     {
         // Path speed grows by 4 per level up to level 10, from 154 to 190, times D.
-        float dvh = (150f + Mathf.Min(Level, 10) * 4f) * D;
+        float pathSpeed = (150f + Mathf.Min(Level, 10) * 4f) * D;
 
         switch (f.mode)
         {
@@ -300,7 +300,7 @@ public class SwarmGame : ArcadeGame
                 break;
             case 1: // following the entrance path
             {
-                f.s += dvh * DT;
+                f.s += pathSpeed * DT;
                 var v = At(f.path, f.s);
                 // The heading runs from the old position to the new one, so the sprite faces along
                 // the path.
