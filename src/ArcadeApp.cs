@@ -178,7 +178,7 @@ public class ArcadeApp : MonoBehaviour
             if (!more) selfTest = null;
         }
 
-        if (Pad.Pressed(Btn.Fullscreen)) ToggleFullscreen();
+        if (Pad.Pressed(Pad.Fn)) ToggleFullscreen();
 
         modeT += ArcadeGame.DT;
         menuT += ArcadeGame.DT;
@@ -199,7 +199,7 @@ public class ArcadeApp : MonoBehaviour
             case Mode.Playing:
                 // The break skips game.Step, so the step that pauses does not also advance the
                 // game.
-                if (Pad.Pressed(Btn.Start) || Pad.Pressed(Btn.Back))
+                if (Pad.Pressed(Pad.Start) || Pad.Pressed(Pad.Back))
                 {
                     mode = Mode.Paused; pauseSel = 0;
                     Sfx.Play("pause");
@@ -220,10 +220,10 @@ public class ArcadeApp : MonoBehaviour
                 break;
             case Mode.Paused:
                 // Adding 2 modulo 3 moves up one row with wrap-around: 0 becomes 2.
-                if (Pad.Pressed(Btn.Up)) { pauseSel = (pauseSel + 2) % 3; Sfx.Play("move"); }
-                if (Pad.Pressed(Btn.Down)) { pauseSel = (pauseSel + 1) % 3; Sfx.Play("move"); }
-                if (Pad.Pressed(Btn.Back)) { mode = Mode.Playing; break; }
-                if (Pad.Pressed(Btn.A) || Pad.Pressed(Btn.Start))
+                if (Pad.Pressed(Pad.Up)) { pauseSel = (pauseSel + 2) % 3; Sfx.Play("move"); }
+                if (Pad.Pressed(Pad.Down)) { pauseSel = (pauseSel + 1) % 3; Sfx.Play("move"); }
+                if (Pad.Pressed(Pad.Back)) { mode = Mode.Playing; break; }
+                if (Pad.Pressed(Pad.A) || Pad.Pressed(Pad.Start))
                 {
                     if (pauseSel == 0) mode = Mode.Playing;
                     else if (pauseSel == 1) { SaveHi(); StartGame(Array.IndexOf(games, game)); break; }
@@ -258,11 +258,11 @@ public class ArcadeApp : MonoBehaviour
 
     void MenuStep()
     {
-        if (Pad.Pressed(Btn.Up)) { sel = (sel + MenuItems - 1) % MenuItems; Sfx.Play("move"); }
-        if (Pad.Pressed(Btn.Down)) { sel = (sel + 1) % MenuItems; Sfx.Play("move"); }
+        if (Pad.Pressed(Pad.Up)) { sel = (sel + MenuItems - 1) % MenuItems; Sfx.Play("move"); }
+        if (Pad.Pressed(Pad.Down)) { sel = (sel + 1) % MenuItems; Sfx.Play("move"); }
         // Back jumps to the last entry, QUIT.
-        if (Pad.Pressed(Btn.Back)) { sel = MenuItems - 1; Sfx.Play("move"); }
-        if (Pad.Pressed(Btn.A) || Pad.Pressed(Btn.Start))
+        if (Pad.Pressed(Pad.Back)) { sel = MenuItems - 1; Sfx.Play("move"); }
+        if (Pad.Pressed(Pad.A) || Pad.Pressed(Pad.Start))
         {
             Sfx.Play("select");
             // Indices 0..games.Length-1 start games, the next is OPTIONS, and the one after is
@@ -277,13 +277,13 @@ public class ArcadeApp : MonoBehaviour
     {
         // Must match the six labels in DrawOptions; the last row is BACK.
         const int rows = 6;
-        if (Pad.Pressed(Btn.Up)) { optSel = (optSel + rows - 1) % rows; Sfx.Play("move"); }
-        if (Pad.Pressed(Btn.Down)) { optSel = (optSel + 1) % rows; Sfx.Play("move"); }
-        int dir = (Pad.Pressed(Btn.Right) ? 1 : 0) - (Pad.Pressed(Btn.Left) ? 1 : 0);
+        if (Pad.Pressed(Pad.Up)) { optSel = (optSel + rows - 1) % rows; Sfx.Play("move"); }
+        if (Pad.Pressed(Pad.Down)) { optSel = (optSel + 1) % rows; Sfx.Play("move"); }
+        int dir = (Pad.Pressed(Pad.Right) ? 1 : 0) - (Pad.Pressed(Pad.Left) ? 1 : 0);
         // A and Start act as Right.
-        if (Pad.Pressed(Btn.A) || Pad.Pressed(Btn.Start)) dir = 1;
+        if (Pad.Pressed(Pad.A) || Pad.Pressed(Pad.Start)) dir = 1;
         // Any direction on the BACK row leaves the screen, as Back does, and saves the options.
-        if (Pad.Pressed(Btn.Back) || (optSel == rows - 1 && dir != 0))
+        if (Pad.Pressed(Pad.Back) || (optSel == rows - 1 && dir != 0))
         {
             Settings.Save(); ToMenu();
             return;
@@ -519,7 +519,7 @@ public class ArcadeApp : MonoBehaviour
     {
         // Every call first releases all scripted buttons; Hold() with no arguments releases
         // everything.
-        Array.Clear(Pad.Script, 0, Btn.Count);
+        Array.Clear(Pad.Script, 0, Pad.N);
         foreach (int b in buttons) Pad.Script[b] = true;
     }
 
@@ -542,7 +542,7 @@ public class ArcadeApp : MonoBehaviour
         for (int i = 0; i < 30; i++) yield return null;
         sel = 0;
         // Held for one step, then released, so the menu sees one press.
-        Hold(Btn.A); yield return null; Hold(); // start Circuit Chase
+        Hold(Pad.A); yield return null; Hold(); // start Circuit Chase
         yield return null;
         var maze = game as MazeGame;
         if (maze == null || mode != Mode.Playing)
@@ -557,15 +557,15 @@ public class ArcadeApp : MonoBehaviour
         var p0 = maze.PlayerPos;
         float maxD = 0;
         int score0 = maze.Score;
-        Hold(Btn.Left);
+        Hold(Pad.Left);
         for (int i = 0; i < 70; i++)
         {
             yield return null;
             maxD = Mathf.Max(maxD, Vector2.Distance(p0, maze.PlayerPos));
         }
-        Hold(Btn.Up);
+        Hold(Pad.Up);
         for (int i = 0; i < 40; i++) { yield return null; maxD = Mathf.Max(maxD, Vector2.Distance(p0, maze.PlayerPos)); }
-        Hold(Btn.Right);
+        Hold(Pad.Right);
         for (int i = 0; i < 120; i++)
         {
             yield return null;
@@ -585,19 +585,19 @@ public class ArcadeApp : MonoBehaviour
         string hudDetail = "SCORE, HI-SCORE, the live score (" + maze.Score + "), lives and level are drawn";
 
         // Pause, move down to QUIT TO MENU and confirm.
-        Hold(Btn.Start); yield return null; Hold();
+        Hold(Pad.Start); yield return null; Hold();
         yield return null;
-        Hold(Btn.Down); yield return null; Hold();
+        Hold(Pad.Down); yield return null; Hold();
         yield return null;
-        Hold(Btn.Down); yield return null; Hold();
+        Hold(Pad.Down); yield return null; Hold();
         yield return null;
-        Hold(Btn.A); yield return null; Hold();
+        Hold(Pad.A); yield return null; Hold();
         yield return null;
         bool backToMenu = mode == Mode.Menu;
 
         // Back at the menu, start Star Swarm and fly it under scripted input
         sel = 1;
-        Hold(Btn.A); yield return null; Hold();
+        Hold(Pad.A); yield return null; Hold();
         yield return null;
         var swarm = game as SwarmGame;
         // swarm is null if the start failed; every later use checks for it.
@@ -607,8 +607,8 @@ public class ArcadeApp : MonoBehaviour
         {
             // Sweep left and right across the field, holding A for a few steps in every ten
             // so the fighter keeps firing.
-            int dir = (i / 120) % 2 == 0 ? Btn.Left : Btn.Right;
-            if (i % 10 < 3) Hold(dir, Btn.A);
+            int dir = (i / 120) % 2 == 0 ? Pad.Left : Pad.Right;
+            if (i % 10 < 3) Hold(dir, Pad.A);
             else Hold(dir);
             yield return null;
             sMax = Mathf.Max(sMax, Mathf.Abs(swarm.PlayerPos.x - sx0));
@@ -627,7 +627,7 @@ public class ArcadeApp : MonoBehaviour
         for (int gi = 2; gi < games.Length; gi++)
         {
             sel = gi;
-            Hold(Btn.A);
+            Hold(Pad.A);
             yield return null;
             Hold();
             yield return null;
@@ -638,8 +638,8 @@ public class ArcadeApp : MonoBehaviour
             float qMax = 0;
             // Seeding by game index makes each game's input sequence repeat from run to run.
             var rnd = new System.Random(gi);
-            int[] dirs = { Btn.Left, Btn.Right, Btn.Up, Btn.Down };
-            int cur = Btn.Left;
+            int[] dirs = { Pad.Left, Pad.Right, Pad.Up, Pad.Down };
+            int cur = Pad.Left;
             for (int i = 0; i < 1200 && !g.GameOver; i++)
             {
                 // A new direction every 45 steps, A on 2 of every 20, and B once per 60 steps at
@@ -647,9 +647,9 @@ public class ArcadeApp : MonoBehaviour
                 if (i % 45 == 0) cur = dirs[rnd.Next(4)];
                 bool push = i % 20 < 2;
                 bool brake = i % 60 == 30;
-                if (push && brake) Hold(cur, Btn.A, Btn.B);
-                else if (push) Hold(cur, Btn.A);
-                else if (brake) Hold(cur, Btn.B);
+                if (push && brake) Hold(cur, Pad.A, Pad.B);
+                else if (push) Hold(cur, Pad.A);
+                else if (brake) Hold(cur, Pad.B);
                 else Hold(cur);
                 yield return null;
                 // Distance counts only while the game accepts input.

@@ -172,7 +172,7 @@ public class BumperGame : ArcadeGame
                 pl.v += s * pl.accel * DT;
             }
             pl.dashCd -= DT;
-            if (Pad.Pressed(Btn.A) && pl.dashCd <= 0)
+            if (Pad.Pressed(Pad.A) && pl.dashCd <= 0)
             {
                 // Dash goes along the last steered direction, straight down before any input.
                 pl.v += pl.face * 150f;

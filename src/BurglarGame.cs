@@ -363,7 +363,7 @@ public class BurglarGame : ArcadeGame
             // again.
             pl.vy = ShaftHalf; pl.bounces = 0;
         }
-        if (Pad.Pressed(Btn.A)) TryDoor();
+        if (Pad.Pressed(Pad.A)) TryDoor();
         foreach (var it in items)
         {
             if (it.taken || it.floor != pl.floor) continue;

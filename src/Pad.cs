@@ -218,11 +218,3 @@ public static class Pad
         else if (any) UsingController = false;
     }
 }
-
-/// Pad's button indices under the names the app and games use.
-public static class Btn
-{
-    public const int Up = Pad.Up, Down = Pad.Down, Left = Pad.Left, Right = Pad.Right;
-    public const int A = Pad.A, B = Pad.B, Start = Pad.Start, Back = Pad.Back, Fullscreen = Pad.Fn;
-    public const int Count = Pad.N;
-}

@@ -274,7 +274,7 @@ public class SwarmGame : ArcadeGame
         fireCd -= DT;
         // A fresh press ignores fireCd, and holding fires every 0.28. There are never more than
         // two player shots.
-        if ((Pad.Pressed(Btn.A) || (Pad.Held(Btn.A) && fireCd <= 0)) && pShots.Count < 2)
+        if ((Pad.Pressed(Pad.A) || (Pad.Held(Pad.A) && fireCd <= 0)) && pShots.Count < 2)
         {
             pShots.Add(new Shot { x = sx, y = 285, vy = -340 });
             fireCd = 0.28f; Actions++;
